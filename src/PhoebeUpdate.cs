@@ -916,7 +916,7 @@ namespace Com.Zenvalor.Phoebe.Update
                 string sUrl = clResponseData.ResponseDataFile.Substring(clResponseData.ResponseDataFile.LastIndexOf("\\") + 1);
                 string sMd5 = GetMd5(clResponseData.ResponseDataFile);
                 XmlDocument doc = new XmlDocument();
-                doc.Load(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\update\\ProgramDownloadlist.xml");
+                doc.Load(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloadList.xml");
                 XmlNodeList nodeList = doc["DownloadList"]["Program"]["Files"].ChildNodes;
                 foreach (XmlNode node in nodeList)
                 {
@@ -1066,7 +1066,7 @@ namespace Com.Zenvalor.Phoebe.Update
                 string sUrl = clResponseData.ResponseDataFile.Substring(clResponseData.ResponseDataFile.LastIndexOf("\\") + 1);
                 string sMd5 = GetMd5(clResponseData.ResponseDataFile);
                 XmlDocument doc = new XmlDocument();
-                doc.Load(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\update\\ResourceDownloadlist.xml");
+                doc.Load(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloadList.xml");
                 XmlNodeList nodeList = doc["DownloadList"]["Resource"]["Files"].ChildNodes;
                 foreach (XmlNode node in nodeList)
                 {

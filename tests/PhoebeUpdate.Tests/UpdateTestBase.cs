@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using Com.Zenvalor.Phoebe.PhoebeGlobal;
 using Com.Zenvalor.Phoebe.Stubs;
 using Com.Zenvalor.Phoebe.Update;
@@ -49,13 +50,28 @@ namespace Com.Zenvalor.Phoebe.Update.Tests
             Directory.Delete(m_sServerFolder, true);
         }
 
-        //writes a file under the server's update/ folder and returns its MD5 as GetMd5 writes it
-        protected string ServerFile(string sPath, string sContent)
+        protected void ServerFile(string sPath, string sContent)
         {
             string sFile = Path.Combine(m_sServerFolder, "update", sPath);
             Directory.CreateDirectory(Path.GetDirectoryName(sFile));
             File.WriteAllText(sFile, sContent);
+        }
+
+        //lower-case hex, as GetMd5 writes it
+        protected static string Md5(string sContent)
+        {
             return BitConverter.ToString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(sContent))).Replace("-", "").ToLowerInvariant();
+        }
+
+        protected static string FileEntry(string sPath, string sVersion, string sUrl, string sMd5)
+        {
+            return "<File><Path>" + sPath + "</Path><Version>" + sVersion + "</Version><Url>" + sUrl + "</Url><Md5>" + sMd5 + "</Md5></File>";
+        }
+
+        //Program/<version>/Version.xml or Resource/Version.xml
+        protected void ServerVersionXml(string sType, string sPath, params string[] sFileEntries)
+        {
+            ServerFile(sPath, "<" + sType + "><Version>1.0.0.2</Version><Files>" + string.Concat(sFileEntries) + "</Files></" + sType + ">");
         }
 
         protected void ServerRootXml(string sProgramVersion, string sOldestVersion)
@@ -68,6 +84,13 @@ namespace Com.Zenvalor.Phoebe.Update.Tests
         protected static void WaitFor(Func<bool> condition)
         {
             Assert.True(SpinWait.SpinUntil(condition, TimeSpan.FromSeconds(30)), "timed out");
+        }
+
+        protected static XmlDocument Bookkeeping(string sName)
+        {
+            XmlDocument clXmlDoc = new XmlDocument();
+            clXmlDoc.Load(m_sUpdateFolder + "\\" + sName + ".xml");
+            return clXmlDoc;
         }
     }
 }
