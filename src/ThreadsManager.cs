@@ -13,19 +13,16 @@ namespace Com.Zenvalor.Phoebe.ThreadsManager
     {
         private static BlockingCollection<RequestData> m_clRequestQueue = new BlockingCollection<RequestData>();
 
-        private static Thread m_clAssistantThread = null;
+        //首次使用时启动助手线程
+        static ThreadsManager()
+        {
+            Thread clAssistantThread = new Thread(AssistantThreadProc);
+            clAssistantThread.IsBackground = true;
+            clAssistantThread.Start();
+        }
 
         public static void AssistantTrans(RequestData requestData)
         {
-            lock (m_clRequestQueue)
-            {
-                if (null == m_clAssistantThread)
-                {
-                    m_clAssistantThread = new Thread(AssistantThreadProc);
-                    m_clAssistantThread.IsBackground = true;
-                    m_clAssistantThread.Start();
-                }
-            }
             m_clRequestQueue.Add(requestData);
         }
 

@@ -64,13 +64,13 @@ namespace Com.Zenvalor.Phoebe.Example
             }
 
             //a desktop host keeps running while the resources finish
-            if (bAuto && !SpinWait.SpinUntil(ProgramAndResourceReady, TimeSpan.FromSeconds(60)))
-            {
-                Console.WriteLine("Resources not ready within 60 s");
-                return 1;
-            }
             if (bAuto)
             {
+                if (!SpinWait.SpinUntil(ProgramAndResourceReady, TimeSpan.FromSeconds(60)))
+                {
+                    Console.WriteLine("Resources not ready within 60 s");
+                    return 1;
+                }
                 Console.WriteLine("Program and resources ready");
             }
             return 0;

@@ -14,7 +14,7 @@ namespace Com.Zenvalor.Phoebe.Stubs
     {
         public static void Main(string[] args)
         {
-            HttpListener clListener = Start(args[0], int.Parse(args[1]));
+            Start(args[0], int.Parse(args[1]));
 
             Console.WriteLine("Serving " + Path.GetFullPath(args[0]) + " on port " + args[1]);
 
