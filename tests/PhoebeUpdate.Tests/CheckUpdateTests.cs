@@ -45,7 +45,8 @@ namespace Com.Zenvalor.Phoebe.Update.Tests
 
             Assert.True(clDone.Wait(30000));
             Assert.Equal(1, iOpType);
-            Assert.Equal(UpdateState.UpdateOption, PhoebeUpdate.sm_UpdateState);
+            //the callback resets the state after the delegate returns
+            WaitFor(() => PhoebeUpdate.sm_UpdateState == UpdateState.UpdateOption);
         }
     }
 }

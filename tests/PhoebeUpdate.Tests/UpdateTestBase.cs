@@ -6,6 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Xml;
+using Com.Zenvalor.Phoebe.NetLink;
 using Com.Zenvalor.Phoebe.PhoebeGlobal;
 using Com.Zenvalor.Phoebe.Stubs;
 using Com.Zenvalor.Phoebe.Update;
@@ -46,6 +47,15 @@ namespace Com.Zenvalor.Phoebe.Update.Tests
 
         public void Dispose()
         {
+            //the transport answers one request at a time: once this one is answered, no callback of the test still runs
+            ManualResetEventSlim clIdle = new ManualResetEventSlim();
+            RequestData clLast = new RequestData(Guid.NewGuid());
+            clLast.CallbackFunc = new Callback();
+            clLast.CallbackFunc.AddErrorDelegate((GID, errCode, requestData, sTag) => clIdle.Set());
+            clLast.CallbackFunc.AddResponseDelegate((clGuid, clResponseData, sTag) => clIdle.Set());
+            clLast.httpHead.HTTPHost = "download.example/update/root.xml";
+            ThreadsManager.ThreadsManager.AssistantTrans(clLast);
+            clIdle.Wait(30000);
             m_clListener.Close();
             Directory.Delete(m_sServerFolder, true);
         }
