@@ -377,11 +377,11 @@ namespace Com.Zenvalor.Phoebe.Update
         //获得RootXML处理文件
         public void RootXmlProcess(Byte[] s_RootXml)
         {
+            Monitor.Enter(m_oLock);
+
             Monitor.Enter(m_oProgramReady);
 
             Monitor.Enter(m_oResourceReady);
-
-            Monitor.Enter(m_oLock);
 
 
             m_bProgramReady = true;
@@ -920,7 +920,7 @@ namespace Com.Zenvalor.Phoebe.Update
                 XmlNodeList nodeList = doc["DownloadList"]["Program"]["Files"].ChildNodes;
                 foreach (XmlNode node in nodeList)
                 {
-                    if (node["Url"].InnerText.IndexOf(sUrl) != -1)
+                    if (Path.GetFileName(node["Url"].InnerText) == sUrl)
                     {
                         if (node["Md5"].InnerText == sMd5)
                         {
@@ -1070,7 +1070,7 @@ namespace Com.Zenvalor.Phoebe.Update
                 XmlNodeList nodeList = doc["DownloadList"]["Resource"]["Files"].ChildNodes;
                 foreach (XmlNode node in nodeList)
                 {
-                    if (node["Url"].InnerText.IndexOf(sUrl) != -1)
+                    if (Path.GetFileName(node["Url"].InnerText) == sUrl)
                     {
                         if (node["Md5"].InnerText == sMd5)
                         {

@@ -75,5 +75,27 @@ namespace Com.Zenvalor.Phoebe.Update.Tests
             Assert.True(bRetcode.Value);
             AssertProgramAndResourceDownloaded();
         }
+
+        //a download callback in DownloadedQueueProcess holds m_oLock, then takes m_oProgramReady:
+        //a host's RootXmlProcess that waits for m_oLock meanwhile must not hold m_oProgramReady
+        [Fact]
+        public void RootXmlProcessDuringADownloadCallbackDoesNotDeadlock()
+        {
+            byte[] blRootXml = Encoding.UTF8.GetBytes(ServerRootXml("1.0.0.2", "1.0.0.1"));
+            Thread clHost = new Thread(() => m_clUpdate.RootXmlProcess(blRootXml));
+            bool bProgramReadyTaken;
+            lock (PhoebeUpdate.m_oLock)
+            {
+                clHost.Start();
+                WaitFor(() => (clHost.ThreadState & ThreadState.WaitSleepJoin) != 0);
+                bProgramReadyTaken = Monitor.TryEnter(PhoebeUpdate.m_oProgramReady, 5000);
+                if (bProgramReadyTaken)
+                {
+                    Monitor.Exit(PhoebeUpdate.m_oProgramReady);
+                }
+            }
+            Assert.True(clHost.Join(30000));
+            Assert.True(bProgramReadyTaken);
+        }
     }
 }

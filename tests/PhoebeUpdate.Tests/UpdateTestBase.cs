@@ -84,11 +84,13 @@ namespace Com.Zenvalor.Phoebe.Update.Tests
             ServerFile(sPath, "<" + sType + "><Version>1.0.0.2</Version><Files>" + string.Concat(sFileEntries) + "</Files></" + sType + ">");
         }
 
-        protected void ServerRootXml(string sProgramVersion, string sOldestVersion)
+        protected string ServerRootXml(string sProgramVersion, string sOldestVersion)
         {
-            ServerFile("root.xml", "<Update><Program><Version>" + sProgramVersion + "</Version><ForceVersion>1.0.0.1</ForceVersion>"
+            string sRootXml = "<Update><Program><Version>" + sProgramVersion + "</Version><ForceVersion>1.0.0.1</ForceVersion>"
                 + "<OldestVersion>" + sOldestVersion + "</OldestVersion><Descs><Desc>Faster start</Desc><Desc>Fixes</Desc></Descs>"
-                + "</Program><Resource><Version>1.0.0.2</Version></Resource></Update>");
+                + "</Program><Resource><Version>1.0.0.2</Version></Resource></Update>";
+            ServerFile("root.xml", sRootXml);
+            return sRootXml;
         }
 
         protected static void WaitFor(Func<bool> condition)
