@@ -632,12 +632,12 @@ namespace Com.Zenvalor.Phoebe.Update
                 xmlDoc.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloadList.xml");
             }
 
-            XmlDocument xmlDocumentDownloaded1 = new XmlDocument();
+            XmlDocument xmlDocResourceDownloadList = new XmlDocument();
 
             if (!File.Exists(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloadList.xml"))
             {
-                xmlDocumentDownloaded1.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><DownloadList><Resource><Version>1.0.0.1</Version><Files></Files></Resource></DownloadList>");
-                xmlDocumentDownloaded1.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloadList.xml");
+                xmlDocResourceDownloadList.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><DownloadList><Resource><Version>1.0.0.1</Version><Files></Files></Resource></DownloadList>");
+                xmlDocResourceDownloadList.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloadList.xml");
             }
 
             XmlDocument xmlDocDownloaded = new XmlDocument();
@@ -654,13 +654,13 @@ namespace Com.Zenvalor.Phoebe.Update
             }
 
 
-            XmlDocument xmlDocDownloaded1 = new XmlDocument();
+            XmlDocument xmlDocResourceDownloaded = new XmlDocument();
 
             if (!File.Exists(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloaded.xml"))
             {
-                xmlDocDownloaded1.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><Downloaded><Status>DeleteCompleted</Status><Resource><Version>1.0.0.1</Version><Files></Files></Resource></Downloaded>");
+                xmlDocResourceDownloaded.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><Downloaded><Status>DeleteCompleted</Status><Resource><Version>1.0.0.1</Version><Files></Files></Resource></Downloaded>");
 
-                xmlDocDownloaded1.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloaded.xml");
+                xmlDocResourceDownloaded.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ResourceDownloaded.xml");
             }
 
             XmlDocument clXmlDocRemote = new XmlDocument();
@@ -710,9 +710,9 @@ namespace Com.Zenvalor.Phoebe.Update
                     if (xmlNodeDescs != null)
                     {
                         //从服务器的XML中取得升级Program的描述文本
-                        foreach (XmlNode xmlNodeDesc1 in xmlNodeDescs.ChildNodes)
+                        foreach (XmlNode xmlNodeRemoteDesc in xmlNodeDescs.ChildNodes)
                         {
-                            listsDes.Add(xmlNodeDesc1.InnerText);
+                            listsDes.Add(xmlNodeRemoteDesc.InnerText);
                         }
                     }
 
@@ -787,9 +787,9 @@ namespace Com.Zenvalor.Phoebe.Update
                 clXMLDocVersionProgram.Load(new MemoryStream(clResponseData.ResponseDataArray));
 
                 //downLoadListto be Down Document
-                XmlDocument xmlNodeProgramDowning = new XmlDocument();
+                XmlDocument xmlDocProgramDowning = new XmlDocument();
 
-                xmlNodeProgramDowning.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><DownloadList><Program><Version>1.0.0.1</Version><ForceUpdate>yes</ForceUpdate><Files></Files></Program></DownloadList>");
+                xmlDocProgramDowning.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><DownloadList><Program><Version>1.0.0.1</Version><ForceUpdate>yes</ForceUpdate><Files></Files></Program></DownloadList>");
 
                 XmlDocument xmlDocDowned = new XmlDocument();
 
@@ -809,14 +809,14 @@ namespace Com.Zenvalor.Phoebe.Update
                 // update ProgramDownloadListXML Version in Program
                 XmlNode xmlNodeDownloadUpdate = clXMLDocVersionProgram.GetElementsByTagName("Program")[0];
 
-                XmlNode xmlNodeProgram = xmlNodeProgramDowning.GetElementsByTagName("Program")[0];
+                XmlNode xmlNodeProgram = xmlDocProgramDowning.GetElementsByTagName("Program")[0];
 
-                xmlNodeProgramDowning.LastChild.ReplaceChild(
-                        xmlNodeProgramDowning.ImportNode(xmlNodeDownloadUpdate, true), xmlNodeProgram);
+                xmlDocProgramDowning.LastChild.ReplaceChild(
+                        xmlDocProgramDowning.ImportNode(xmlNodeDownloadUpdate, true), xmlNodeProgram);
 
-                xmlNodeProgram = xmlNodeProgramDowning.GetElementsByTagName("Program")[0];
+                xmlNodeProgram = xmlDocProgramDowning.GetElementsByTagName("Program")[0];
 
-                xmlNodeProgramDowning.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloadList.xml");
+                xmlDocProgramDowning.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloadList.xml");
 
 
                 //Checkout File from downloadList Document with Download Document
@@ -872,7 +872,7 @@ namespace Com.Zenvalor.Phoebe.Update
                     }
                 }
 
-                xmlNodeProgramDowning.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloadList.xml");
+                xmlDocProgramDowning.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloadList.xml");
             }
 
             DownloadProgram();
