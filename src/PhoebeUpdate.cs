@@ -726,27 +726,27 @@ namespace Com.Zenvalor.Phoebe.Update
         }
 
         //计算文件的MD5值
-        public string GetMd5(string imagePath)
+        public string GetMd5(string sFilePath)
         {
             FileStream fst = null;
 
-            string _PageSign = null;
+            string sMd5 = null;
 
             try
             {
-                fst = new FileStream(imagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                fst = new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
 
                 MD5 md5Hash = new MD5CryptoServiceProvider();
 
-                byte[] dst = md5Hash.ComputeHash(fst);
+                byte[] blHash = md5Hash.ComputeHash(fst);
 
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-                for (int i = 0; i < dst.Length; i++)
+                for (int i = 0; i < blHash.Length; i++)
                 {
-                    sb.Append(dst[i].ToString("x2"));
+                    sb.Append(blHash[i].ToString("x2"));
                 }
-                _PageSign = sb.ToString();
+                sMd5 = sb.ToString();
             }
             catch (Exception ex)
             {
@@ -757,7 +757,7 @@ namespace Com.Zenvalor.Phoebe.Update
                 if (fst != null)
                     fst.Close();
             }
-            return _PageSign;
+            return sMd5;
         }
 
         public void DownloadProVerXmlErrCallback(Guid GID, ErrorCode errCode, RequestData requestData, string sTag)
