@@ -448,7 +448,7 @@ namespace Com.Zenvalor.Phoebe.Update
                     //更新描述为最新版本的描述
                     xmlDocDownloaded["Downloaded"]["Program"]["Descs"].RemoveAll();
                     XmlNodeList xmlNodeDescParent = docRootXML["Update"]["Program"]["Descs"].ChildNodes;
-                    XmlNode xmlNodeDownloaddDesc = xmlDocDownloaded["Downloaded"]["Program"]["Descs"]; ;
+                    XmlNode xmlNodeDownloaddDesc = xmlDocDownloaded["Downloaded"]["Program"]["Descs"];
                     XmlNode xmlNodeDesc = null;
                     for (int iIndex = 0; iIndex < xmlNodeDescParent.Count; iIndex++)
                     {
@@ -704,9 +704,7 @@ namespace Com.Zenvalor.Phoebe.Update
                     }
                     xmlDocDownloaded.Save(PhoebeGlobalUtil.GetPublicAppDataPath() + "\\Update\\ProgramDownloaded.xml");
 
-                    XmlNode xmlNodeDescs = null;
-
-                    xmlNodeDescs = clXmlDocRemote.GetElementsByTagName("Descs")[0];
+                    XmlNode xmlNodeDescs = clXmlDocRemote.GetElementsByTagName("Descs")[0];
                     if (xmlNodeDescs != null)
                     {
                         //从服务器的XML中取得升级Program的描述文本
@@ -762,7 +760,7 @@ namespace Com.Zenvalor.Phoebe.Update
 
         public void DownloadProVerXmlErrCallback(Guid GID, ErrorCode errCode, RequestData requestData, string sTag)
         {
-            if (sm_UpdateState == PhoebeGlobal.UpdateState.ManualCheck)
+            if (sm_UpdateState == UpdateState.ManualCheck)
             {
                 if (ErrorCode.NONE_ErrorCode_c == errCode)
                 {
